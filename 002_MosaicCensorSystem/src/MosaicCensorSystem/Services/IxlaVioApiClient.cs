@@ -86,7 +86,7 @@ namespace MosaicCensorSystem.Services
 
         public IxlaVioApiClient(string? baseUrl = null)
         {
-            _baseUrl = (baseUrl ?? DefaultBaseUrl).TrimEnd('/');
+            _baseUrl = (baseUrl ?? Environment.GetEnvironmentVariable("IXLAVIO_API_URL") ?? DefaultBaseUrl).TrimEnd('/');
             _http = new HttpClient(new HttpClientHandler
             {
                 // gzip/deflate 자동 해제

@@ -7,7 +7,7 @@ namespace MosaicCensorSystem.Services
 {
     public static class UpdateChecker
     {
-        private const string VersionUrl = "https://updates.example/raw/version.json";
+        private static string VersionUrl => Environment.GetEnvironmentVariable("IXLAVIO_UPDATE_URL") ?? "https://updates.example/raw/version.json";
 
         public struct UpdateInfo
         {
