@@ -1,5 +1,14 @@
 using Microsoft.Win32;
 using MosaicCensorSystem.Properties;
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using MosaicCensorSystem.Helpers;
+using MosaicCensorSystem.Services;
+using MosaicCensorSystem.Utils;
 
 namespace MosaicCensorSystem.Properties
 {
@@ -321,5 +330,87 @@ namespace MosaicCensorSystem.Properties
         public static string TooltipTarget_하체 => _rm.GetString("TooltipTarget_하체", Culture) ?? string.Empty;
         public static string TooltipTarget_항문 => _rm.GetString("TooltipTarget_항문", Culture) ?? string.Empty;
         public static string TooltipThemeToggle => _rm.GetString("TooltipThemeToggle", Culture) ?? string.Empty;
+        public static string ButtonUpgradePatreon => _rm.GetString("ButtonUpgradePatreon", Culture) ?? string.Empty;
+        public static string ButtonUpgradePlus => _rm.GetString("ButtonUpgradePlus", Culture) ?? string.Empty;
+        public static string LabelBlacked => _rm.GetString("LabelBlacked", Culture) ?? string.Empty;
+        public static string LabelCountdown => _rm.GetString("LabelCountdown", Culture) ?? string.Empty;
+        public static string ButtonCountdown => _rm.GetString("ButtonCountdown", Culture) ?? string.Empty;
+        public static string LabelZeroProbability => _rm.GetString("LabelZeroProbability", Culture) ?? string.Empty;
+        public static string LabelCountdownInterval => _rm.GetString("LabelCountdownInterval", Culture) ?? string.Empty;
+        public static string LabelSuppressCaptions => _rm.GetString("LabelSuppressCaptions", Culture) ?? string.Empty;
+        public static string LabelUiOpacity => _rm.GetString("LabelUiOpacity", Culture) ?? string.Empty;
+        public static string LabelLanguage => _rm.GetString("LabelLanguage", Culture) ?? string.Empty;
+    }
+}
+
+namespace MosaicCensorSystem
+{
+    public static class Program
+    {
+        /// <summary>일반 모델: exe 옆 Resources/standard.onnx</summary>
+        public static readonly string STANDARD_MODEL_PATH =
+            Path.Combine(AppContext.BaseDirectory, "Resources", "standard.onnx");
+
+        private static readonly string ObbModelFile = Path.Combine(AppContext.BaseDirectory, "Resources", "obb.onnx");
+
+        /// <summary>정밀(OBB) 모델: Resources/obb.onnx 가 있을 때만, 없으면 빈 문자열</summary>
+        public static readonly string OBB_MODEL_PATH = File.Exists(ObbModelFile) ? ObbModelFile : "";
+
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            // 런처의 GPU 감지 서브모드 — 창 없이 감지 결과만 기록하고 종료
+            if (args.Length >= 2 && args[0] == "--gpu-detect")
+                return RunGpuDetect(args[1]);
+
+            RunApp();
+            return 0;
+        }
+
+        /// <summary>
+        /// GPU 를 감지해 런처가 읽는 config(backend, cudaEligible, computeCapability)를 기록한다.
+        /// 감지가 실패하면 directml 과 error 를 기록하고 0 이 아닌 값을 돌려준다.
+        /// </summary>
+        private static int RunGpuDetect(string configPath)
+        {
+            var config = new JsonObject();
+            int exitCode = 0;
+            try
+            {
+                var result = GpuDetector.Detect();
+                var best = result.DetectedGpus
+                    .Where(g => g.Vendor == GpuDetector.GpuVendor.Nvidia)
+                    .OrderByDescending(g => (g.CudaEligible, g.ComputeCapability))
+                    .FirstOrDefault();
+                if (result.DetectedGpus.Count == 0) Console.WriteLine("[GPU] GPU 를 찾지 못했습니다 — directml 사용");
+                config["backend"] = result.HasEligibleNvidiaGpu ? "cuda" : "directml";
+                config["cudaEligible"] = result.HasEligibleNvidiaGpu;
+                config["computeCapability"] = Math.Round(best?.ComputeCapability ?? 0f, 1);
+            }
+            catch (Exception ex)
+            {
+                config["backend"] = "directml";
+                config["error"] = ex.GetType().Name + ": " + ex.Message;
+                exitCode = 1;
+            }
+            config["detectedAt"] = DateTime.UtcNow.ToString("O");
+
+            string dir = Path.GetDirectoryName(Path.GetFullPath(configPath));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(configPath, config.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            return exitCode;
+        }
+
+        /// <summary>저장된 언어를 적용한 뒤 WPF 앱을 실행한다.</summary>
+        private static void RunApp()
+        {
+            var prefs = UserPreferences.Load();
+            var culture = new CultureInfo(LanguageCodes.Resolve(prefs.Language));
+            Strings.Culture = culture;
+            CultureInfo.DefaultThreadCurrentUICulture = culture;
+            System.Threading.Thread.CurrentThread.CurrentUICulture = culture;
+
+            new MosaicApp().Run();
+        }
     }
 }

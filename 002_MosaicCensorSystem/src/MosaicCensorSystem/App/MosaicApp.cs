@@ -182,8 +182,8 @@ namespace MosaicCensorSystem
 
             var dlg = new UI.Wpf.BboxExpandWindow(
                 currentClasses,
-                getValue: cls => censorService.Processor.GetPerTargetBboxExpand(cls),
-                onUpdate: (cls, h, v) =>
+                getInitial: cls => censorService.Processor.GetPerTargetBboxExpand(cls),
+                onLiveUpdate: (cls, h, v) =>
                 {
                     // MosaicProcessor에 즉시 반영
                     censorService.UpdateSetting("PerTargetBboxExpand", (cls, h, v));
