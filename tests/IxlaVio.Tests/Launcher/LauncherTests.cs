@@ -95,6 +95,21 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void EngineGpuDetect_WritesAConfigTheLauncherUsesAsWritten()
+    {
+        // 이 머신에는 GPU 가 없다: 엔진의 --gpu-detect 는 directml, CUDA 대상 아님을 기록한다
+        Assert.Equal(0, MosaicCensorSystem.Program.Main(new[] { "--gpu-detect", ConfigPath }));
+        string written = File.ReadAllText(ConfigPath);
+        Assert.Contains("\"backend\": \"directml\"", written);
+        Assert.Contains("\"cudaEligible\": false", written);
+        AddEngine("directml");
+        AddEngine("cuda");
+
+        Assert.Equal(new[] { "directml " }, Run().calls);
+        Assert.Equal(written, File.ReadAllText(ConfigPath));
+    }
+
+    [Fact]
     public void MissingEngines_FallBackToDirectMl_ThenFailWith10()
     {
         AddEngine("directml");
