@@ -341,39 +341,16 @@ namespace MosaicCensorSystem.UI.Wpf
             CensorTypeChanged?.Invoke(type);
         }
 
-        private void StrengthSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (!IsInitialized) return;
             UpdateSliderLabels();
-            if (!_suppressEvents) StrengthChanged?.Invoke((int)StrengthSlider.Value);
-        }
-
-        private void ConfidenceSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
-        {
-            if (!IsInitialized) return;
-            UpdateSliderLabels();
-            if (!_suppressEvents) ConfidenceChanged?.Invoke((float)(ConfidenceSlider.Value / 100));
-        }
-
-        private void ZeroProbabilitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
-        {
-            if (!IsInitialized) return;
-            UpdateSliderLabels();
-            if (!_suppressEvents) ZeroProbabilityChanged?.Invoke((int)ZeroProbabilitySlider.Value);
-        }
-
-        private void CountdownInterval_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
-        {
-            if (!IsInitialized) return;
-            UpdateSliderLabels();
-            if (!_suppressEvents) CountdownIntervalChanged?.Invoke((int)CountdownMinSlider.Value, (int)CountdownMaxSlider.Value);
-        }
-
-        private void UiOpacitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
-        {
-            if (!IsInitialized) return;
-            UpdateSliderLabels();
-            if (!_suppressEvents) UiOpacityChanged?.Invoke((int)UiOpacitySlider.Value);
+            if (_suppressEvents) return;
+            if (sender == StrengthSlider) StrengthChanged?.Invoke((int)StrengthSlider.Value);
+            else if (sender == ConfidenceSlider) ConfidenceChanged?.Invoke((float)(ConfidenceSlider.Value / 100));
+            else if (sender == ZeroProbabilitySlider) ZeroProbabilityChanged?.Invoke((int)ZeroProbabilitySlider.Value);
+            else if (sender == UiOpacitySlider) UiOpacityChanged?.Invoke((int)UiOpacitySlider.Value);
+            else CountdownIntervalChanged?.Invoke((int)CountdownMinSlider.Value, (int)CountdownMaxSlider.Value);
         }
 
         private void StickerCheck_Click(object sender, RoutedEventArgs e) => StickerToggled?.Invoke(StickerCheck.IsChecked == true);
