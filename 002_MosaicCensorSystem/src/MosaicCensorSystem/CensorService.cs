@@ -24,6 +24,7 @@ namespace MosaicCensorSystem
         private readonly MainWindow _ui;
         private SubscriptionInfo _subInfo;
         private volatile bool _running;
+        private Thread _loop;
         private bool _stickersWanted;
         private bool _captionsWanted;
 
@@ -107,13 +108,15 @@ namespace MosaicCensorSystem
             _overlay.Show();
             _running = true;
             _ui.LogMessage(Strings.LogScreenWatchStart);
-            new Thread(RunLoop) { IsBackground = true, Name = "CensorLoop" }.Start();
+            _loop = new Thread(RunLoop) { IsBackground = true, Name = "CensorLoop" };
+            _loop.Start();
         }
 
         public void Stop()
         {
             if (!_running) return;
             _running = false;
+            _loop.Join();
             _overlay?.Hide();
         }
 
@@ -133,7 +136,8 @@ namespace MosaicCensorSystem
                     var captions = CaptionsVisible
                         ? result.Covered.Select(d => (names.GetDisplayName(d.ClassName), d.Box.BoundingRect())).ToList()
                         : new List<(string, Rect)>();
-                    _overlay.Dispatcher.BeginInvoke(new Action(() => ShowFrame(bitmap, captions, frame.Width)));
+                    int frameWidth = frame.Width;
+                    _overlay.Dispatcher.BeginInvoke(new Action(() => ShowFrame(bitmap, captions, frameWidth)));
 
                     frames++;
                     intervalFrames++;
