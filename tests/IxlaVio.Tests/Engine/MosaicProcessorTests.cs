@@ -120,12 +120,14 @@ public sealed class MosaicProcessorTests : IDisposable
         // 얼굴 (0..64) 안에 가슴 세이프존 (16..48)
         var p = Processor((16, 16, 32, 32, Face, 0.9f, 0), (16, 16, 16, 16, Breast, 0.9f, 0));
         p.UpdateSetting("CensorType", CensorType.BlackBox);
+        p.UpdateSetting("Targets", new List<string> { "얼굴", "가슴" });
         p.UpdateSetting("SafeZoneTargets", new HashSet<string> { "가슴" });
 
         using var result = p.Process(_frame);
 
         Assert.True(Same(result.Frame, _frame, FaceRect));
         Assert.Equal(64 * 64 - 32 * 32, Cv2.CountNonZero(result.Mask));
+        Assert.Equal(new[] { "얼굴" }, result.Covered.Select(d => d.ClassName));   // 세이프존엔 자막도 없다
     }
 
     [Fact]
@@ -181,6 +183,23 @@ public sealed class MosaicProcessorTests : IDisposable
         Assert.Equal(255, result.Mask.At<byte>(64, 64));
         Assert.Equal(0, result.Mask.At<byte>(50, 50));   // 회전하지 않았다면 가려졌을 모서리
         Assert.Equal(255, result.Mask.At<byte>(64, 44));  // 마름모의 꼭짓점 쪽
+    }
+
+    [Fact]
+    public void OrientedModel_KeepsParallelBoxesWhoseUprightBoxesOverlap()
+    {
+        // 45° 로 나란한 가는 상자 둘: 서로 닿지 않지만 똑바로 세운 외접 사각형끼리는 0.53 겹친다
+        var p = Processor();
+        p.SwitchModel(TinyOnnx.Write(ModelRegistry.Oriented.Classes.Length, true,
+            (30, 34, 32, 2, 0, 0.9f, (float)(Math.PI / 4)), (34, 30, 32, 2, 0, 0.8f, (float)(Math.PI / 4))), true);
+        p.UpdateSetting("Targets", new List<string> { "Face_Female" });
+
+        using var result = p.Process(_frame);
+
+        Assert.Equal(2, result.Covered.Count);
+        Assert.Equal(255, result.Mask.At<byte>(68, 60));
+        Assert.Equal(255, result.Mask.At<byte>(60, 68));
+        Assert.Equal(0, result.Mask.At<byte>(64, 64));
     }
 
     [Fact]

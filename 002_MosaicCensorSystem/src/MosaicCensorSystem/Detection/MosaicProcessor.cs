@@ -231,7 +231,7 @@ namespace MosaicCensorSystem.Detection
                 foreach (var group in candidates.GroupBy(d => d.ClassName))
                 {
                     var list = group.ToList();
-                    CvDnn.NMSBoxes(list.Select(d => d.Box.BoundingRect()), list.Select(d => d.Confidence),
+                    CvDnn.NMSBoxes(list.Select(d => d.Box), list.Select(d => d.Confidence),
                         _confidence, NmsThreshold, out int[] indices);
                     kept.AddRange(indices.Select(k => list[k]));
                 }
@@ -265,7 +265,7 @@ namespace MosaicCensorSystem.Detection
                 }
                 else
                 {
-                    foreach (var d in detections.Where(d => _targets.Contains(d.ClassName)))
+                    foreach (var d in detections.Where(d => _targets.Contains(d.ClassName) && !_safeZoneTargets.Contains(d.ClassName)))
                     {
                         if (Paint(frame, result, d, reveal: false, result.Covered.Count))
                             result.Covered.Add(d);
