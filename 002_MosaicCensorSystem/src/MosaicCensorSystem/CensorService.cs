@@ -107,6 +107,7 @@ namespace MosaicCensorSystem
             }
             _overlay.Show();
             _running = true;
+            _ui.SetRunning(true);
             _ui.LogMessage(Strings.LogScreenWatchStart);
             _loop = new Thread(RunLoop) { IsBackground = true, Name = "CensorLoop" };
             _loop.Start();
@@ -118,6 +119,7 @@ namespace MosaicCensorSystem
             _running = false;
             _loop.Join();
             _overlay?.Hide();
+            _ui.SetRunning(false);
         }
 
         private void RunLoop()

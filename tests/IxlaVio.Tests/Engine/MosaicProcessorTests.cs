@@ -186,6 +186,22 @@ public sealed class MosaicProcessorTests : IDisposable
     }
 
     [Fact]
+    public void SwitchModel_LeavesNoTargetsOfThePreviousModel()
+    {
+        // 교체하면 대상 행이 모두 꺼진 채 다시 그려진다: 정밀 모델에 갔다 돌아와도 예전 대상을 가리지 않는다
+        var p = Processor((16, 16, 16, 16, Face, 0.9f, 0));
+        p.UpdateSetting("ReverseTargets", new List<string> { "얼굴" });
+        Assert.True(p.SwitchModel(TinyOnnx.Write(ModelRegistry.Oriented.Classes.Length, true, (32, 32, 16, 16, 0, 0.9f, 0)), true));
+        Assert.True(p.SwitchModel(TinyOnnx.Write(Classes, false, (16, 16, 16, 16, Face, 0.9f, 0)), false));
+
+        using (var result = p.Process(_frame))
+            Assert.Empty(result.Covered);
+        p.UpdateSetting("Blacked", true);
+        using var reversed = p.Process(_frame);
+        Assert.Equal(128 * 128, Cv2.CountNonZero(reversed.Mask));
+    }
+
+    [Fact]
     public void OrientedModel_KeepsParallelBoxesWhoseUprightBoxesOverlap()
     {
         // 45° 로 나란한 가는 상자 둘: 서로 닿지 않지만 똑바로 세운 외접 사각형끼리는 0.53 겹친다

@@ -442,6 +442,7 @@ namespace MosaicCensorSystem
                 else
                 {
                     _ui.LogMessage(Strings.LogChipSwitchFailedRestart);
+                    _ui.SetModelSelection(!isObb);
                 }
             };
 
@@ -478,6 +479,8 @@ namespace MosaicCensorSystem
             
             censorService.UpdateSetting("Strength", prefs.Strength);
             censorService.UpdateSetting("Confidence", prefs.Confidence);
+            _ui.SetStrength(prefs.Strength);
+            _ui.SetConfidence(prefs.Confidence);
             censorService.UpdateSetting("BboxExpand", prefs.BboxExpandPercent);
             _ui.SetHotkeys(prefs.HotkeyStart, prefs.HotkeyStop, prefs.HotkeyCapture, prefs.HotkeyReverseCensor, prefs.HotkeyCountdown);
 
@@ -522,7 +525,10 @@ namespace MosaicCensorSystem
                 var currentClasses = new HashSet<string>(censorService.Processor.isObbMode ? ModelRegistry.Oriented.Classes : ModelRegistry.Standard.Classes);
                 var validSafe = prefs.SafeZoneTargets.Where(t => currentClasses.Contains(t)).ToHashSet();
                 if (validSafe.Count > 0)
+                {
                     censorService.SetSafeZoneTargets(validSafe);
+                    _ui.SetSafeZoneTargets(validSafe);
+                }
             }
 
             censorService.UpdateSetting("EnableStickers", prefs.EnableStickers);

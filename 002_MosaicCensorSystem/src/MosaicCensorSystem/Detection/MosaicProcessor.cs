@@ -121,6 +121,10 @@ namespace MosaicCensorSystem.Detection
                 _session = session;
                 CurrentExecutionProvider = provider;
                 isObbMode = isObb;
+                // 클래스가 바뀌었다: 대상 행은 모두 꺼진 채 다시 그려지므로 이전 모델의 대상도 비운다
+                _targets = new HashSet<string>();
+                _reverseTargets = new HashSet<string>();
+                _safeZoneTargets = new HashSet<string>();
             }
             old?.Dispose();
             return true;

@@ -53,6 +53,12 @@ namespace MosaicCensorSystem.UI.Wpf
         [DllImport("user32.dll")] private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint modifiers, uint vk);
         [DllImport("user32.dll")] private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
+        private const int GWL_EXSTYLE = -20, WS_EX_LAYERED = 0x80000;
+        private const uint LWA_ALPHA = 0x2;
+        [DllImport("user32.dll")] private static extern int GetWindowLong(IntPtr hWnd, int index);
+        [DllImport("user32.dll")] private static extern int SetWindowLong(IntPtr hWnd, int index, int value);
+        [DllImport("user32.dll")] private static extern bool SetLayeredWindowAttributes(IntPtr hWnd, uint colorKey, byte alpha, uint flags);
+
         private readonly Dictionary<string, CheckBox> _targetChecks = new Dictionary<string, CheckBox>();
         private readonly Dictionary<string, CheckBox> _reverseChecks = new Dictionary<string, CheckBox>();
         private Dictionary<string, List<string>> _stickerPaths = new Dictionary<string, List<string>>();
@@ -122,6 +128,13 @@ namespace MosaicCensorSystem.UI.Wpf
 
         public bool IsStartEnabled() => StartBtn.IsEnabled;
 
+        /// <summary>CensorService 가 시작·중지할 때 버튼을 실제 상태에 맞춘다.</summary>
+        public void SetRunning(bool running)
+        {
+            StartBtn.IsEnabled = !running;
+            StopBtn.IsEnabled = running;
+        }
+
         public void PrepareOwnedWindow(Window window)
         {
             window.Owner = this;
@@ -151,6 +164,7 @@ namespace MosaicCensorSystem.UI.Wpf
         public void RebuildTargetCheckboxes(string[] classes)
         {
             _currentClasses = classes;
+            _safeZoneTargets = new HashSet<string>();
             BuildTargetRow(TargetsPanel, _targetChecks, () => TargetsChanged?.Invoke(Checked(_targetChecks)));
             BuildTargetRow(ReverseTargetsPanel, _reverseChecks, () => ReverseTargetsChanged?.Invoke(Checked(_reverseChecks)));
         }
@@ -221,6 +235,14 @@ namespace MosaicCensorSystem.UI.Wpf
             CaptionCheck.IsChecked = captions;
         }
 
+        public void SetStrength(int strength) => Quietly(() => StrengthSlider.Value = strength);
+
+        public void SetConfidence(float confidence) => Quietly(() => ConfidenceSlider.Value = confidence * 100);
+
+        public void SetSafeZoneTargets(HashSet<string> targets) => _safeZoneTargets = new HashSet<string>(targets);
+
+        public void SetModelSelection(bool isObb) => Quietly(() => (isObb ? ObbRadio : StandardRadio).IsChecked = true);
+
         public void SetUiOpacityPercent(int percent) => Quietly(() => UiOpacitySlider.Value = percent);
 
         public void SetZeroProbability(int percent) => Quietly(() => ZeroProbabilitySlider.Value = percent);
@@ -242,7 +264,22 @@ namespace MosaicCensorSystem.UI.Wpf
             ZeroProbabilityLabel.Text = $"{Strings.LabelZeroProbability}: {(int)ZeroProbabilitySlider.Value}%";
             CountdownIntervalLabel.Text = $"{Strings.LabelCountdownInterval}: {(int)CountdownMinSlider.Value}–{(int)CountdownMaxSlider.Value}s";
             UiOpacityLabel.Text = $"{Strings.LabelUiOpacity}: {(int)UiOpacitySlider.Value}%";
-            Opacity = UiOpacitySlider.Value / 100;
+            ApplyWindowOpacity();
+        }
+
+        /// <summary>제목 표시줄을 둔 채 창 전체를 반투명하게: 레이어드 창의 알파 (핸들이 생긴 뒤부터).</summary>
+        private void ApplyWindowOpacity()
+        {
+            IntPtr hwnd = new WindowInteropHelper(this).Handle;
+            if (hwnd == IntPtr.Zero) return;
+            SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE) | WS_EX_LAYERED);
+            SetLayeredWindowAttributes(hwnd, 0, (byte)(UiOpacitySlider.Value * 255 / 100), LWA_ALPHA);
+        }
+
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            ApplyWindowOpacity();
         }
 
         // ════════════════════════════════════════════════════
@@ -264,6 +301,12 @@ namespace MosaicCensorSystem.UI.Wpf
                 if (TryParseHotkey(_hotkeys[id], out uint modifiers, out uint vk))
                     RegisterHotKey(_hwndSource.Handle, id, modifiers, vk);
             }
+        }
+
+        private void UnregisterHotkeys()
+        {
+            if (_hwndSource == null) return;
+            for (int id = 0; id < _hotkeys.Length; id++) UnregisterHotKey(_hwndSource.Handle, id);
         }
 
         private static bool TryParseHotkey(string text, out uint modifiers, out uint vk)
@@ -303,19 +346,9 @@ namespace MosaicCensorSystem.UI.Wpf
         //  컨트롤 이벤트
         // ════════════════════════════════════════════════════
 
-        private void StartBtn_Click(object sender, RoutedEventArgs e)
-        {
-            StartBtn.IsEnabled = false;
-            StopBtn.IsEnabled = true;
-            StartClicked?.Invoke();
-        }
+        private void StartBtn_Click(object sender, RoutedEventArgs e) => StartClicked?.Invoke();
 
-        private void StopBtn_Click(object sender, RoutedEventArgs e)
-        {
-            StartBtn.IsEnabled = true;
-            StopBtn.IsEnabled = false;
-            StopClicked?.Invoke();
-        }
+        private void StopBtn_Click(object sender, RoutedEventArgs e) => StopClicked?.Invoke();
 
         private void CaptureBtn_Click(object sender, RoutedEventArgs e) => CaptureAndSaveClicked?.Invoke();
 
@@ -369,11 +402,13 @@ namespace MosaicCensorSystem.UI.Wpf
             var dlg = new HotkeySetupWindow(_hotkeys[0], _hotkeys[1], _hotkeys[2], _hotkeys[3], _hotkeys[4]);
             dlg.OnSave = (start, stop, capture, reverseCensor, countdown) =>
             {
-                SetHotkeys(start, stop, capture, reverseCensor, countdown);
+                _hotkeys = new[] { start, stop, capture, reverseCensor, countdown };
                 HotkeysChanged?.Invoke(start, stop, capture, reverseCensor, countdown);
             };
             PrepareOwnedWindow(dlg);
+            UnregisterHotkeys(); // 창이 열린 동안 등록된 키도 눌러서 기록할 수 있도록
             dlg.ShowDialog();
+            SetHotkeys(_hotkeys[0], _hotkeys[1], _hotkeys[2], _hotkeys[3], _hotkeys[4]);
         }
 
         private void SafeZoneBtn_Click(object sender, RoutedEventArgs e)
@@ -401,7 +436,7 @@ namespace MosaicCensorSystem.UI.Wpf
         {
             if (_hwndSource != null)
             {
-                for (int id = 0; id < _hotkeys.Length; id++) UnregisterHotKey(_hwndSource.Handle, id);
+                UnregisterHotkeys();
                 _hwndSource.RemoveHook(HotkeyHook);
                 _hwndSource = null;
             }
