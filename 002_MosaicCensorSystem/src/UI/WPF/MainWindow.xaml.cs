@@ -264,7 +264,6 @@ namespace MosaicCensorSystem.UI.Wpf
             ZeroProbabilityLabel.Text = $"{Strings.LabelZeroProbability}: {(int)ZeroProbabilitySlider.Value}%";
             CountdownIntervalLabel.Text = $"{Strings.LabelCountdownInterval}: {(int)CountdownMinSlider.Value}–{(int)CountdownMaxSlider.Value}s";
             UiOpacityLabel.Text = $"{Strings.LabelUiOpacity}: {(int)UiOpacitySlider.Value}%";
-            ApplyWindowOpacity();
         }
 
         /// <summary>제목 표시줄을 둔 채 창 전체를 반투명하게: 레이어드 창의 알파 (핸들이 생긴 뒤부터).</summary>
@@ -295,9 +294,9 @@ namespace MosaicCensorSystem.UI.Wpf
                 _hwndSource = HwndSource.FromHwnd(new WindowInteropHelper(this).EnsureHandle());
                 _hwndSource.AddHook(HotkeyHook);
             }
+            UnregisterHotkeys();
             for (int id = 0; id < _hotkeys.Length; id++)
             {
-                UnregisterHotKey(_hwndSource.Handle, id);
                 if (TryParseHotkey(_hotkeys[id], out uint modifiers, out uint vk))
                     RegisterHotKey(_hwndSource.Handle, id, modifiers, vk);
             }
@@ -378,6 +377,7 @@ namespace MosaicCensorSystem.UI.Wpf
         {
             if (!IsInitialized) return;
             UpdateSliderLabels();
+            if (sender == UiOpacitySlider) ApplyWindowOpacity();
             if (_suppressEvents) return;
             if (sender == StrengthSlider) StrengthChanged?.Invoke((int)StrengthSlider.Value);
             else if (sender == ConfidenceSlider) ConfidenceChanged?.Invoke((float)(ConfidenceSlider.Value / 100));
