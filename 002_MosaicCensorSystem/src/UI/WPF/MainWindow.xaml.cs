@@ -194,8 +194,9 @@ namespace MosaicCensorSystem.UI.Wpf
             var picker = new StickerPickerWindow(target, current);
             PrepareOwnedWindow(picker);
             picker.ShowDialog();
-            if (picker.Confirmed)
-                TargetStickerConfigChanged?.Invoke(target, picker.SelectedFiles.Count > 0, picker.SelectedFiles);
+            if (!picker.Confirmed) return;
+            _stickerPaths[target] = picker.SelectedFiles;
+            TargetStickerConfigChanged?.Invoke(target, picker.SelectedFiles.Count > 0, picker.SelectedFiles);
         }
 
         public void SetCensorTargets(List<string> targets) => SetChecks(_targetChecks, targets);
