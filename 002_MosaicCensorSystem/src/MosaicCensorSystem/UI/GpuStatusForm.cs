@@ -531,11 +531,9 @@ namespace MosaicCensorSystem.UI
                 y = AddLabel(y, "사유: " + reason, 10, FontStyle.Regular, Color.LightGray, 20, 520, 40);
             }
 
-            float minComputeCapability = 6.1f;
-            long minVramGb = 4;
             string criteria =
-                $"최소 아키텍처: Pascal 이상 / SM {minComputeCapability:F1}+\n" +
-                $"최소 VRAM: {minVramGb} GB\n" +
+                $"최소 아키텍처: Pascal 이상 / SM {GpuDetector.MinComputeCapability:F1}+\n" +
+                $"최소 VRAM: {GpuDetector.MinVramMb / 1024} GB\n" +
                 "권장 모델: GTX 1660 Super / RTX 2060 이상\n" +
                 "Maxwell 계열은 DirectML 모드가 정상 동작 경로입니다.";
             y = AddLabel(y, criteria, 9, FontStyle.Regular, Color.LightGray, 40, 500, 80);

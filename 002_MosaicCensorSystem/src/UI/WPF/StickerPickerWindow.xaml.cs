@@ -23,10 +23,8 @@ namespace MosaicCensorSystem.UI.Wpf
         {
             InitializeComponent();
             _preSelected = new HashSet<string>(alreadySelected ?? Array.Empty<string>());
-            var oriented = ModelRegistry.Oriented;
-            var standard = ModelRegistry.Standard;
-            string displayName = oriented.GetDisplayName(targetName);
-            if (displayName == targetName) displayName = standard.GetDisplayName(targetName);
+            string displayName = ModelRegistry.Oriented.GetDisplayName(targetName);
+            if (displayName == targetName) displayName = ModelRegistry.Standard.GetDisplayName(targetName);
 
             HeaderText.Text = $"'{displayName}' 부위에 사용할 스티커를 골라주세요";
             LoadStickers();
