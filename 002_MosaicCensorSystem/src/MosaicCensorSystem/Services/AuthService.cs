@@ -14,7 +14,7 @@ namespace MosaicCensorSystem.Services
     {
         private readonly IxlaVioApiClient _api;
 
-        /// <summary>로그 콜백 — UI MainWindow.LogToConsole 에 연결 가능</summary>
+        /// <summary>로그 콜백 — UI MainWindow.LogMessage 에 연결 가능</summary>
         public Action<string>? Log { get; set; }
 
         /// <summary>현재 세션 정보 (로그인 안 된 상태에서는 null)</summary>

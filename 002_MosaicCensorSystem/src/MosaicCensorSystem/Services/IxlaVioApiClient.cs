@@ -81,7 +81,7 @@ namespace MosaicCensorSystem.Services
         private readonly HttpClient _http;
         private readonly string _baseUrl;
 
-        /// <summary>로그 콜백 — UI MainWindow.LogToConsole 에 연결 가능</summary>
+        /// <summary>로그 콜백 — UI MainWindow.LogMessage 에 연결 가능</summary>
         public Action<string>? Log { get; set; }
 
         public IxlaVioApiClient(string? baseUrl = null)

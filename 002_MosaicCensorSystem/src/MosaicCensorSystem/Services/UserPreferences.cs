@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace MosaicCensorSystem.Services
 {
     /// <summary>
-    /// v5.4.1 M2: 사용자 UI 설정 로컬 영속화 (%LOCALAPPDATA%\BetaChip\preferences.json).
+    /// v5.4.1: 사용자 UI 설정 로컬 영속화 (%LOCALAPPDATA%\BetaChip\preferences.json).
     /// 전에는 앱 재시작 시 모든 체크박스/슬라이더 초기화되던 것을 복원.
     /// </summary>
     public static class UserPreferences

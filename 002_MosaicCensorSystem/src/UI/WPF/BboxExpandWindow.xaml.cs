@@ -25,7 +25,7 @@ namespace MosaicCensorSystem.UI.Wpf
             BuildTargetRows(targetClasses, getInitial);
         }
 
-        // / 타깃별 동적으로 카드 생성 (클래스명 / 가로 슬라이더 / 세로 슬라이더 / 동기화 체크박스).
+        // 타깃별 동적으로 카드 생성 (클래스명 / 가로 슬라이더 / 세로 슬라이더 / 동기화 체크박스).
         private void BuildTargetRows(string[] classes, Func<string, (int h, int v)> getInitial)
         {
             var def = (classes.Length > 0 && classes[0] == "Face_Female")
@@ -188,8 +188,8 @@ namespace MosaicCensorSystem.UI.Wpf
             catch { /* 미리보기 갱신 실패는 무시 — 기존 값을 유지. */ }
         }
 
-        // / 모든 타깃을 기본값(0,0) + 동기화 ON 으로 일괄 초기화한다.
-        // / 미리보기에 즉시 반영해 사용자가 차이를 바로 확인할 수 있게.
+        // 모든 타깃을 기본값(0,0) + 동기화 ON 으로 일괄 초기화한다.
+        // 미리보기에 즉시 반영해 사용자가 차이를 바로 확인할 수 있게.
         private void ResetAllBtn_Click(object sender, RoutedEventArgs e)
         {
             foreach (var kv in _rows)
