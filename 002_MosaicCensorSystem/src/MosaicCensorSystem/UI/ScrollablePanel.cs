@@ -35,10 +35,5 @@ namespace MosaicCensorSystem.UI
             };
             Controls.Add(ScrollableFrame);
         }
-
-        protected override void Dispose(bool disposing)
-        {
-            base.Dispose(disposing);
-        }
     }
 }
