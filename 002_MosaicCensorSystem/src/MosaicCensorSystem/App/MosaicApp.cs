@@ -1008,7 +1008,7 @@ namespace MosaicCensorSystem
                 ? " Patreon tier IDs: " + string.Join(", ", status.EntitledTierIds)
                 : "";
 
-            string reason = status?.Reason switch
+            return status?.Reason switch
             {
                 "patreon_member_not_found_yet" =>
                     "Patreon 멤버십 목록에 아직 계정이 보이지 않습니다. 결제 완료 직후라면 잠시만 기다려주세요.",
@@ -1019,7 +1019,6 @@ namespace MosaicCensorSystem
                 _ when !string.IsNullOrWhiteSpace(status?.Reason) => status.Reason,
                 _ => "Patreon 결제 또는 멤버십 반영을 기다리는 중입니다."
             };
-            return reason;
         }
 
         /// <summary>패트리온 연결 해제 핸들러</summary>
