@@ -205,7 +205,7 @@ internal static class Program
         }
 
         string detected = ReadBackendConfig(configPath);
-        if (string.IsNullOrEmpty(detected))
+        if (string.IsNullOrEmpty(detected) || (detected == "cuda" && !IsTrustedCudaConfig(configPath)))
         {
             WriteConfig(configPath, "directml", "detect-no-output", retryCount);
             return "directml";

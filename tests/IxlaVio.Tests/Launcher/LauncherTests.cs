@@ -95,6 +95,18 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void DetectionLeavingTheUnverifiedCuda_FallsBackToDirectMl()
+    {
+        // 감지가 config 를 새로 쓰지 못해 검증되지 않은 cuda 가 그대로 남은 경우
+        AddEngine("directml", "{\"backend\":\"cuda\"}");
+        AddEngine("cuda");
+        SaveConfig("{\"backend\":\"cuda\"}");
+
+        Assert.Equal(new[] { $"directml --gpu-detect {ConfigPath}", "directml " }, Run().calls);
+        Assert.Contains("\"error\": \"detect-no-output\"", File.ReadAllText(ConfigPath));
+    }
+
+    [Fact]
     public void EngineGpuDetect_WritesAConfigTheLauncherUsesAsWritten()
     {
         // 이 머신에는 GPU 가 없다: 엔진의 --gpu-detect 는 directml, CUDA 대상 아님을 기록한다
