@@ -77,6 +77,13 @@ public class IxlaVioApiTests : IClassFixture<ApiStubFixture>
     }
 
     [Fact]
+    public async Task Login_RetriesAPollThatOutlastsTheClientTimeout()
+    {
+        await _stub.TestCall("/test/stall-poll"); // 첫 폴은 30초 제한 시간을 넘긴다
+        await LoggedIn();
+    }
+
+    [Fact]
     public async Task TierSync_RaisesTierChanged_AndPassesOnANotificationOnce()
     {
         var auth = await LoggedIn();

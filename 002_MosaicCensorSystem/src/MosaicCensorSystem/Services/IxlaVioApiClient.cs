@@ -164,7 +164,7 @@ namespace MosaicCensorSystem.Services
                 {
                     data = await PollAuthAsync(startData.OauthSessionId, ct);
                 }
-                catch (HttpRequestException ex)
+                catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested))
                 {
                     Log?.Invoke("⚠️ 인증 상태 확인 실패: " + ex.Message);
                     Log?.Invoke("   인터넷 연결, 보안 프로그램, 또는 IxlaVio 인증 서버 상태를 확인합니다. 잠시 후 자동 재시도합니다.");
