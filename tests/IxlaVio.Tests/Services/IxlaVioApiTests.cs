@@ -104,6 +104,32 @@ public class IxlaVioApiTests : IClassFixture<ApiStubFixture>
     }
 
     [Fact]
+    public async Task TierSync_UpgradePendingMode_CutsTheLongWaitShort()
+    {
+        var auth = await LoggedIn();
+        using var sync = new TierSyncService(auth, _api);
+        var changed = new TaskCompletionSource();
+        sync.TierChanged += (_, _) => changed.TrySetResult();
+        sync.Start();
+        await Task.Delay(3000); // 첫 폴 뒤 60초 대기 중
+
+        sync.EnterUpgradePendingMode();
+        await Task.Delay(1000);
+        await _stub.TestCall($"/test/tier?user={auth.Current!.UserId}&tier=patreon");
+
+        Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(8000)));
+    }
+
+    [Fact]
+    public async Task TierSync_DisposedDuringAPoll_EndsThatPollQuietly()
+    {
+        var sync = new TierSyncService(await LoggedIn(), _api);
+        Task poll = sync.PokeAsync();
+        sync.Dispose();
+        await poll;
+    }
+
+    [Fact]
     public async Task Upgrade_StaysPendingUntilPaid_ThenCompletes()
     {
         var auth = await LoggedIn();

@@ -22,6 +22,7 @@ namespace MosaicCensorSystem.Services
         private Task _loopTask;
         private DateTime _upgradePendingUntil = DateTime.MinValue;
         private readonly SemaphoreSlim _pollLock = new SemaphoreSlim(1, 1);
+        private CancellationTokenSource _delayCts;
 
         public Action<string> Log { get; set; }
         public event Action<string, string> TierChanged;           // (old, new)
@@ -48,8 +49,8 @@ namespace MosaicCensorSystem.Services
         public void Dispose()
         {
             Stop();
-            _cts.Dispose();
-            _pollLock.Dispose();
+            // 진행 중인 폴이 잠금을 놓은 뒤에 정리
+            _ = _pollLock.WaitAsync().ContinueWith(_ => { _cts.Dispose(); _pollLock.Dispose(); });
         }
 
         /// <summary>결제 성공 콜백에서 호출 — 일시적 5초 간격 폴링</summary>
@@ -57,6 +58,7 @@ namespace MosaicCensorSystem.Services
         {
             _upgradePendingUntil = DateTime.UtcNow + UpgradePendingMaxDuration;
             Log?.Invoke($"⚡ Upgrade pending 모드 — {UpgradePendingInterval.TotalSeconds}초 간격 폴링");
+            try { _delayCts?.Cancel(); } catch { } // 일반 간격 대기 중인 루프를 깨움
             _ = PollOnceAsync(); // 즉시 1회
         }
 
@@ -74,7 +76,8 @@ namespace MosaicCensorSystem.Services
                 if (ct.IsCancellationRequested) break;
 
                 TimeSpan interval = IsUpgradePending() ? UpgradePendingInterval : NormalInterval;
-                await SafeDelay(interval, ct);
+                using (_delayCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                    await SafeDelay(interval, _delayCts.Token);
             }
         }
 
