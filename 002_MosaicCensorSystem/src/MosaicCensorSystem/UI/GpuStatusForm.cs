@@ -137,13 +137,14 @@ namespace MosaicCensorSystem.UI
             var best = probeDirectories.FirstOrDefault(Directory.Exists)
                        ?? probeDirectories.FirstOrDefault()
                        ?? "";
+            int bestPresent = 0;
             foreach (var dir in probeDirectories)
             {
                 if (!Directory.Exists(dir)) continue;
                 var cuda = GetMissingDlls(dir, GpuDetector.RequiredCudaRuntimeDlls);
                 var cudnn = GetMissingDlls(dir, GpuDetector.RequiredCuDnnDlls);
                 var present = GpuDetector.RequiredCudaRuntimeDlls.Length - cuda.Count + (GpuDetector.RequiredCuDnnDlls.Length - cudnn.Count);
-                if (present > 0) best = dir;
+                if (present > bestPresent) { best = dir; bestPresent = present; }
                 if (cuda.Count == 0 && cudnn.Count == 0) return new BundleRuntimeStatus(dir, cuda, cudnn);
             }
             var missingCudaRuntime = GetMissingDlls(best, GpuDetector.RequiredCudaRuntimeDlls);

@@ -130,7 +130,12 @@ namespace MosaicCensorSystem.UI.Wpf
             {
                 OnSave?.Invoke(_start ?? "", _stop ?? "", _capture ?? "", _reverseCensor ?? "", _countdown ?? "");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                StatusLabel.Text = "저장 실패: " + ex.Message;
+                StatusLabel.Foreground = Brushes.Orange;
+                return;
+            }
             DialogResult = true;
             Close();
         }

@@ -111,7 +111,14 @@ namespace MosaicCensorSystem.UI.Wpf
                 bmp.EndInit();
                 img.Source = bmp;
             }
-            catch { }
+            catch
+            {
+                // 읽을 수 없는 이미지는 고를 수 없게 함
+                card.IsEnabled = false;
+                card.BorderBrush = Brushes.Transparent;
+                selected = false;
+                _selected.Remove(filePath);
+            }
 
             // 파일명
             var label = new TextBlock
